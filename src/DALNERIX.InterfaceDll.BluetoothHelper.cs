@@ -194,11 +194,10 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
                     int st = pnpid.LastIndexOf('_');
                     int sp = pnpid.LastIndexOf('&');
                     string bdaddr = pnpid.Substring(sp + 1, 12);//blurtooth address
-                    // This is a substring match, so bluetoothaddr must be written the same way as
-                    // the PNP ID text: 12 hex digits with no separators, in matching case. An
-                    // empty string matches the first Bluetooth port found. Only the first matching
-                    // port is returned; if none match, the result is empty.
-                    if (bdaddr.Contains(bluetoothaddr))
+                    // bluetoothaddr must equal the address in the PNP ID text: 12 hex digits with
+                    // no separators, in matching case. Only the first matching port is returned;
+                    // if none match, the result is empty.
+                    if (bdaddr == bluetoothaddr)
                     {
                         port = ports;
                         break;
