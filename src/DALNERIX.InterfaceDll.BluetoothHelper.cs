@@ -156,9 +156,10 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
         /// </summary>
         public static Hashtable QueryBTHPorts()
         {
-            ManagementObjectSearcher mobjSearcher = new ManagementObjectSearcher(new SelectQuery("Win32_SerialPort"));
+            using ManagementObjectSearcher mobjSearcher = new ManagementObjectSearcher(new SelectQuery("Win32_SerialPort"));
+            using ManagementObjectCollection mobjResults = mobjSearcher.Get();
             Hashtable ht = new Hashtable();
-            foreach (ManagementObject mObj in mobjSearcher.Get())
+            foreach (ManagementObject mObj in mobjResults)
             {
                 string ports = mObj.GetPropertyValue("DeviceID").ToString();
                 string pnpid = mObj.GetPropertyValue("PNPDeviceID").ToString();
@@ -183,9 +184,10 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
 
         public static string QueryBTHPorts(string bluetoothaddr)
         {
-            ManagementObjectSearcher mobjSearcher = new ManagementObjectSearcher(new SelectQuery("Win32_SerialPort"));
+            using ManagementObjectSearcher mobjSearcher = new ManagementObjectSearcher(new SelectQuery("Win32_SerialPort"));
+            using ManagementObjectCollection mobjResults = mobjSearcher.Get();
             var port = string.Empty;
-            foreach (ManagementObject mObj in mobjSearcher.Get())
+            foreach (ManagementObject mObj in mobjResults)
             {
                 string ports = mObj.GetPropertyValue("DeviceID").ToString();
                 string pnpid = mObj.GetPropertyValue("PNPDeviceID").ToString();
@@ -329,7 +331,7 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
             {
                 using (var searcher = new ManagementObjectSearcher("select * from " + hardType))
                 {
-                    var hardInfos = searcher.Get();
+                    using var hardInfos = searcher.Get();
                     foreach (var hardInfo in hardInfos)
                     {
                         if (hardInfo.Properties[propKey].Value != null)

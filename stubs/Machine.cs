@@ -34,6 +34,9 @@ namespace Stubs
         public List<Device> Devices { get; set; } = new List<Device>();
         public List<SerialPort> SerialPorts { get; set; } = new List<SerialPort>();
 
+        /// <summary>WMI searchers and result collections opened and not yet disposed.</summary>
+        public int OpenWmiHandles { get; set; }
+
         /// <summary>The machine that STUB_MACHINE names, read again when the setting names another file.</summary>
         public static Machine Current
         {

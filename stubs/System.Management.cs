@@ -1,5 +1,6 @@
 // Stand-in for the parts of WMI (System.Management) that the library calls, which exists only on
 // Windows. Queries are answered from the serial ports of the simulated machine of Machine.cs.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Stubs;
@@ -28,7 +29,41 @@ namespace System.Management
         public object GetPropertyValue(string propertyName) => Properties[propertyName].Value;
     }
 
-    public class ManagementObjectSearcher : IDisposable
+    /// <summary>A WMI handle, held on the simulated machine until it is disposed.</summary>
+    public abstract class WmiHandle : IDisposable
+    {
+        private Machine machine = Machine.Current;
+
+        protected WmiHandle()
+        {
+            machine.OpenWmiHandles++;
+        }
+
+        public void Dispose()
+        {
+            if (machine != null)
+            {
+                machine.OpenWmiHandles--;
+                machine = null;
+            }
+        }
+    }
+
+    public class ManagementObjectCollection : WmiHandle, IEnumerable<ManagementObject>
+    {
+        private readonly List<ManagementObject> objects;
+
+        public ManagementObjectCollection(List<ManagementObject> objects)
+        {
+            this.objects = objects;
+        }
+
+        public IEnumerator<ManagementObject> GetEnumerator() => objects.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class ManagementObjectSearcher : WmiHandle
     {
         private readonly string className;
 
@@ -44,13 +79,13 @@ namespace System.Management
         }
 
         /// <summary>One object for each serial port of the machine; none for any other class.</summary>
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             if (className != "Win32_SerialPort")
             {
-                return Enumerable.Empty<ManagementObject>();
+                return new ManagementObjectCollection(new List<ManagementObject>());
             }
-            return Machine.Current.SerialPorts.Select(p => new ManagementObject
+            return new ManagementObjectCollection(Machine.Current.SerialPorts.Select(p => new ManagementObject
             {
                 Properties =
                 {
@@ -58,11 +93,7 @@ namespace System.Management
                     ["Name"] = new PropertyData { Value = p.Name },
                     ["PNPDeviceID"] = new PropertyData { Value = p.PNPDeviceID },
                 },
-            }).ToList();
-        }
-
-        public void Dispose()
-        {
+            }).ToList());
         }
     }
 }

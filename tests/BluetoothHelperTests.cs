@@ -105,6 +105,7 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper.Tests
             Assert.Equal("", helper.GetBluetoothDeviecCOMInfo(""));
             Assert.Equal("", helper.GetBluetoothDeviecCOMInfo("98D331"));
             Assert.Equal("", helper.GetBluetoothDeviecCOMInfo("001122334455"));
+            Assert.Equal(0, Stubs.Machine.Current.OpenWmiHandles);
         }
 
         [Fact]
@@ -115,6 +116,7 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper.Tests
             Assert.Equal(2, ports.Count);
             Assert.Equal("COM3", ports["98D331F5A1B2"]);
             Assert.Equal("COM4", ports["98D331F7C3D4"]);
+            Assert.Equal(0, Stubs.Machine.Current.OpenWmiHandles);
         }
 
         [Fact]
@@ -122,6 +124,7 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper.Tests
         {
             UseMachine("", COM1 + "," + """{"DeviceID": "LPT1", "Name": "Printer Port (LPT1)", "PNPDeviceID": "ACPI\\PNP0400\\1"}""" + "," + BluetoothPort("COM3", "98D331F5A1B2"));
             Assert.Equal(new[] { "Communications Port (COM1)", "Standard Serial over Bluetooth link (COM3)" }, SerialPortFindTool.GetSerialPort());
+            Assert.Equal(0, Stubs.Machine.Current.OpenWmiHandles);
         }
     }
 }
