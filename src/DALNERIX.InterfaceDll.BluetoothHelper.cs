@@ -1,4 +1,3 @@
-using DALNERIX.InterfaceDll.BluetoothHelper;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
@@ -8,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 
 namespace DALNERIX.InterfaceDll.BluetoothHelper
 {
@@ -48,10 +46,9 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
             // name, the first one found wins. An empty string means the device was not found in
             // the last scan.
             BluetoothDeviceInfo deviceInfo = BluetoothDeviceInfos?.FirstOrDefault(f => f.DeviceName == bluetoothname);
-            string mac = string.Empty;
             if (deviceInfo is null)
             {
-                return mac;
+                return string.Empty;
             }
 
             return deviceInfo.DeviceAddress.ToString();
@@ -116,7 +113,7 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
                 // from the constructor propagates.
                 bluetooth = new BluetoothClient();
             }
-            catch (PlatformNotSupportedException ex)
+            catch (PlatformNotSupportedException)
             {
                 return false;
             }
@@ -143,7 +140,7 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
                 deviceInfo.GetServiceRecords(obexObjectPushServiceClassId);
                 flag = true;
             }
-            catch (SocketException ex)
+            catch (SocketException)
             {
                 flag = false;
             }
@@ -165,11 +162,10 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
                 string pnpid = mObj.GetPropertyValue("PNPDeviceID").ToString();
                 if (pnpid.StartsWith("BTHENUM"))
                 {
-                    int st = pnpid.LastIndexOf('_');
                     int sp = pnpid.LastIndexOf('&');
                     // The Bluetooth address is read as the 12 characters after the last '&' in the
                     // PNP ID, so the ID must have at least 12 characters after that '&'. Otherwise
-                    // Substring throws, and nothing here catches it. st is never used.
+                    // Substring throws, and nothing here catches it.
                     string bdaddr = pnpid.Substring(sp + 1, 12);//blurtooth address
                     // A device can have more than one Bluetooth serial port, but only the first
                     // one found is kept for each address.
@@ -193,7 +189,6 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
                 string pnpid = mObj.GetPropertyValue("PNPDeviceID").ToString();
                 if (pnpid.StartsWith("BTHENUM"))
                 {
-                    int st = pnpid.LastIndexOf('_');
                     int sp = pnpid.LastIndexOf('&');
                     string bdaddr = pnpid.Substring(sp + 1, 12);//blurtooth address
                     // bluetoothaddr must equal the address in the PNP ID text: 12 hex digits with
