@@ -35,9 +35,9 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
             }
             else
             {
-                BluetoothDeviceInfos.AddRange(devices.ToList());
+                BluetoothDeviceInfos.AddRange(devices);
             }
-            devicelist.AddRange(devices.ToList().Select(s => s.DeviceName));
+            devicelist.AddRange(devices.Select(s => s.DeviceName));
             return devicelist;
         }
         public string GetBluetoothDeviecMac(string bluetoothname)
@@ -340,7 +340,6 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
                             }
                         }
                     }
-                    searcher.Dispose();
                 }
                 return strs.ToArray();
             }
