@@ -149,7 +149,7 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
         }
 
         /// <summary>
-        /// Quete all the windows 10 platform bluetooth ports
+        /// Query all the windows 10 platform bluetooth ports
         /// </summary>
         public static Hashtable QueryBTHPorts()
         {
@@ -166,7 +166,7 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
                     // The Bluetooth address is read as the 12 characters after the last '&' in the
                     // PNP ID, so the ID must have at least 12 characters after that '&'. Otherwise
                     // Substring throws, and nothing here catches it.
-                    string bdaddr = pnpid.Substring(sp + 1, 12);//blurtooth address
+                    string bdaddr = pnpid.Substring(sp + 1, 12);//bluetooth address
                     // A device can have more than one Bluetooth serial port, but only the first
                     // one found is kept for each address.
                     if (!ht.Contains(bdaddr))
@@ -190,7 +190,7 @@ namespace DALNERIX.InterfaceDll.BluetoothHelper
                 if (pnpid.StartsWith("BTHENUM"))
                 {
                     int sp = pnpid.LastIndexOf('&');
-                    string bdaddr = pnpid.Substring(sp + 1, 12);//blurtooth address
+                    string bdaddr = pnpid.Substring(sp + 1, 12);//bluetooth address
                     // bluetoothaddr must equal the address in the PNP ID text: 12 hex digits with
                     // no separators, in matching case. Only the first matching port is returned;
                     // if none match, the result is empty.
